@@ -99,6 +99,7 @@ namespace LanvoVio
             // These objects must exist before MainThread starts, because the worker uses them
             // without checking for null.
             m_Log = new LogFile();
+            m_Log.User = curUser;
             m_WebServiceConnector = new EDIWebService();
             m_Relationships = new Relationships();
 
@@ -852,7 +853,7 @@ namespace LanvoVio
 				/// Функция CheckFolders - производить проверку наличия рабочих каталогов:
 				/// <root>\IN - каталог с входящими файлами
 				/// <root>\OUT - каталог с исходящими файлами
-				/// <root>\SENT - каталог с отосланными файлами
+				/// <root>\Sent - каталог с отосланными файлами
 				/// <root>\Control - каталог с файлами задач
 				/// сли их нет пытаемся создать
 				/// @param root - корневой каталог коннектора
@@ -883,11 +884,11 @@ namespace LanvoVio
                     return false;
                 }
             }
-            if (!Directory.Exists(root + "\\SENT"))
+            if (!Directory.Exists(root + "\\Sent"))
             {
                 try
                 {
-                    Directory.CreateDirectory(root + "\\SENT");
+                    Directory.CreateDirectory(root + "\\Sent");
                 }
                 catch
                 {
@@ -921,11 +922,12 @@ namespace LanvoVio
             LicGLN = "";
             int i,j;
             RSACryptoServiceProvider RSAalg = new RSACryptoServiceProvider();
-            RSAalg.FromXmlString(RSAstr);
 
             // чтение файла лицензи
             try
             {
+                // A key that can't be read is a failed read as well.
+                RSAalg.FromXmlString(RSAstr);
                 // Decryption needs the private key, so RSAstr must contain the full key pair, not
                 // only the public part.
                 EncData = File.ReadAllBytes(LicFile);
