@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.IO;
+using LanvoVio;
 
 
 namespace SolmeRel
@@ -74,6 +75,8 @@ namespace SolmeRel
 				oMainThread.Abort();
 				oMainThread.Join();
 
+				// Mono's NotifyIcon does not join the container, so it is disposed here.
+				notifyIconWork.Dispose();
 				if( components != null )
 					components.Dispose();
 					
@@ -187,13 +190,13 @@ namespace SolmeRel
 			//Объекты работы программы 
 
 			//обработчик файла с настройками
-			m_settings = new Settings(this);
+			m_settings = new Settings();
 
 			//обработчик связей
 			m_Relationships = new Relationships(this);
 
 			//обработчик логгинга
-			m_Log = new LogFile(this);
+			m_Log = new LogFile();
 
 			//обработчик списка запросов
 			m_GetListMB = new GetListMB(this);

@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.Services;
 using System.Web.Services.Protocols; 
 using System.Xml;
+using LanvoVio;
 
 namespace SolmeRel
 {

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.XPath;
 using System.IO;
+using LanvoVio;
 
 namespace SolmeRel
 {
