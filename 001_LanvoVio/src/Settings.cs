@@ -3,6 +3,8 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace LanvoVio
 {
     /// <summary>
