@@ -36,15 +36,14 @@ namespace LanvoVio
 
             Text = "Настройки";
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            AutoScroll = true;
-            ClientSize = new Size(560, 600);
+            ClientSize = new Size(560, 56 + Settings.LineCount * 22);
             for (int i = 0; i < Settings.LineCount; i++)
             {
                 Label label = new Label();
                 label.Text = m_Names[i];
-                label.SetBounds(10, 12 + i * 26, 250, 20);
+                label.SetBounds(10, 12 + i * 22, 250, 20);
                 m_Boxes[i] = new TextBox();
-                m_Boxes[i].SetBounds(270, 10 + i * 26, 260, 20);
+                m_Boxes[i].SetBounds(270, 10 + i * 22, 260, 20);
                 if (i < lines.Length)
                     m_Boxes[i].Text = lines[i];
                 Controls.Add(label);
@@ -53,12 +52,12 @@ namespace LanvoVio
 
             Button ok = new Button();
             ok.Text = "OK";
-            ok.SetBounds(340, 20 + Settings.LineCount * 26, 90, 26);
+            ok.SetBounds(340, 16 + Settings.LineCount * 22, 90, 26);
             ok.Click += new EventHandler(ok_Click);
             Button cancel = new Button();
             cancel.Text = "Отмена";
             cancel.DialogResult = DialogResult.Cancel;
-            cancel.SetBounds(440, 20 + Settings.LineCount * 26, 90, 26);
+            cancel.SetBounds(440, 16 + Settings.LineCount * 22, 90, 26);
             Controls.Add(ok);
             Controls.Add(cancel);
             AcceptButton = ok;

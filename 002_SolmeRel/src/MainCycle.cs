@@ -88,14 +88,23 @@ namespace SolmeRel
 			}
 
 			EDIWebService ws = new EDIWebService();
-			ws.Url = s.m_strServerURI;
-			if (s.m_bProxyUse)
-			{
-				ws.Proxy = new System.Net.WebProxy(s.m_strProxyServer, true);
-				if (s.m_bProxyAuth)
-					ws.Proxy.Credentials = new System.Net.NetworkCredential(s.m_strProxyUser, s.m_strProxyPasswd, s.m_strProxyDomain);
-			}
 			m_app.m_WebServiceConnector = ws;
+			try
+			{
+				ws.Url = s.m_strServerURI;
+				if (s.m_bProxyUse)
+				{
+					ws.Proxy = new System.Net.WebProxy(s.m_strProxyServer, true);
+					if (s.m_bProxyAuth)
+						ws.Proxy.Credentials = new System.Net.NetworkCredential(s.m_strProxyUser, s.m_strProxyPasswd, s.m_strProxyDomain);
+				}
+			}
+			catch (System.Exception e)
+			{
+				m_app.m_Log.Log(e.ToString());
+				SetStatus("Ошибка инициализации Веб-сервиса");
+				return;
+			}
 			SetStatus("Настройки загружены");
 		}
 
