@@ -55,8 +55,15 @@ namespace SolmeRel
 		/// </summary>
 		private bool ShowOptions()
 		{
-			Form3 options = new Form3(m_app.m_Log, m_app.m_strCurrentPath);
-			if (options.ShowDialog() != DialogResult.OK)
+			Form3 options = null;
+			DialogResult result = DialogResult.Cancel;
+			// the dialog runs on the window's thread, which Windows Forms under Mono needs
+			m_app.Invoke((MethodInvoker)delegate
+			{
+				options = new Form3(m_app.m_Log, m_app.m_strCurrentPath);
+				result = options.ShowDialog(m_app);
+			});
+			if (result != DialogResult.OK)
 				return false;
 			m_app.m_settings = options.new_Settings;
 			if (!m_app.m_settings.Encrypt(options.strNewSettings))
