@@ -137,9 +137,18 @@ namespace Tests
 
             pb = new GetListPBs(c.Log, c.Settings, c.Web);
             r = c.Rel.RS[0];
+            string file = Path.Combine(c.Dir, "Control", "PB_21.xml");
             Assert.AreEqual(0, pb.Process(r.relation_id, r.partner_iln, r.partner_name, r.document_type, r.document_version,
                 r.document_standard, r.document_test, r.description, r.test, r.form, r.direction, "", ""));
-            StringAssert.Contains("<partner-iln>" + Helpers.Gln1 + "</partner-iln>", File.ReadAllText(Path.Combine(c.Dir, "Control", "PB_21.xml")));
+            StringAssert.Contains("<partner-iln>" + Helpers.Gln1 + "</partner-iln>", File.ReadAllText(file));
+
+            // a range in the past lists none of today's documents, one that holds today lists them
+            Assert.AreEqual(0, pb.Process(r.relation_id, r.partner_iln, r.partner_name, r.document_type, r.document_version,
+                r.document_standard, r.document_test, r.description, r.test, r.form, r.direction, "2020-01-01", "2020-12-31"));
+            StringAssert.DoesNotContain("<document-info>", File.ReadAllText(file));
+            Assert.AreEqual(0, pb.Process(r.relation_id, r.partner_iln, r.partner_name, r.document_type, r.document_version,
+                r.document_standard, r.document_test, r.description, r.test, r.form, r.direction, "2020-01-01", DateTime.Today.ToString("yyyy-MM-dd")));
+            StringAssert.Contains("<partner-iln>" + Helpers.Gln1 + "</partner-iln>", File.ReadAllText(file));
         }
 
         [Test]

@@ -39,7 +39,7 @@ namespace LanvoVio
         public int Process(string relation_id, string partner_iln, string partner_name, string document_type, string document_version, string document_standard, string document_test, string description, string test, string form, string dir, string DateFrom, string DateTo)
         {
             // Outgoing relations use ListPBEx sorted by "submission-date"; incoming ones use
-            // ListPB. The empty strings leave the optional server filters unset.
+            // ListPB. DateFrom and DateTo limit the period; the empty item filters stay unset.
             RetRes Ret;
             string Var, res;
             int EC;
@@ -48,9 +48,9 @@ namespace LanvoVio
             try
             {
                 if (dir == "OUT")
-                    Ret = m_WebServiceConnector.ListPBEx(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, "", "", "", "", "submission-date", m_settings.m_strECODTimeout);
+                    Ret = m_WebServiceConnector.ListPBEx(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", "submission-date", m_settings.m_strECODTimeout);
                 else
-                    Ret = m_WebServiceConnector.ListPB(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, "", "", "", "", m_settings.m_strECODTimeout);
+                    Ret = m_WebServiceConnector.ListPB(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", m_settings.m_strECODTimeout);
 
             }
             catch (Exception ex1)

@@ -6,6 +6,7 @@
 // LOGIN.xml: the relations list that Relationships returns to that user.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -151,12 +152,27 @@ namespace EdiStub
                     continue;
                 if (waiting && d.Status == "R")
                     continue;
+                // ListPB and ListPBEx keep the documents of the period DateFrom..DateTo
+                if (!waiting && (d.Time < Bound(arg, "DateFrom") || d.Time > Bound(arg, "DateTo")))
+                    continue;
                 sb.Append("<document-info><tracking-id>" + d.Id + "</tracking-id><partner-iln>" + (sent ? d.To : d.From) +
                     "</partner-iln><document-type>" + d.Type + "</document-type><document-version>" + d.Version +
                     "</document-version><document-standard>" + d.Standard + "</document-standard><status>" + d.Status +
                     "</status><receive-date>" + d.Time.ToString("yyyy-MM-dd HH:mm:ss") + "</receive-date></document-info>");
             }
             return sb.Append("</document-list>").ToString();
+        }
+
+        // a bound "YYYY-MM-DD" or "YYYY-MM-DD HH:MM:SS"; an empty or missing one does not limit,
+        // and a DateTo without a time takes in that whole day
+        static DateTime Bound(Dictionary<string, string> arg, string name)
+        {
+            string date;
+            bool end = name == "DateTo";
+            if (!arg.TryGetValue(name, out date) || date == "")
+                return end ? DateTime.MaxValue : DateTime.MinValue;
+            DateTime t = DateTime.ParseExact(date, date.Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", CultureInfo.InvariantCulture);
+            return end && date.Length <= 10 ? t.AddDays(1).AddTicks(-1) : t;
         }
     }
 }
