@@ -44,8 +44,7 @@ namespace Tests
                 Assert.AreEqual("OK", Settings.LoadSettings(Dir));
                 Log.LogFileName = Settings.m_strLogFile;
                 Assert.IsTrue(Log.CheckLogFile());
-                foreach (string folder in new string[] { "IN", "OUT", "Sent", "Control" })
-                    Directory.CreateDirectory(Path.Combine(Dir, folder));
+                Assert.IsTrue(LanvoVio.LanvoVio.CheckFolders(Dir));
                 Web.Url = Settings.m_strServerURI;
                 Rel.Init(Log, Settings, Web);
             }

@@ -858,7 +858,7 @@ namespace LanvoVio
 				/// сли их нет пытаемся создать
 				/// @param root - корневой каталог коннектора
 				/// @return true - если все каталоги есть
-        private bool CheckFolders( string root)
+        internal static bool CheckFolders( string root)
         {
             // Each folder is created only if missing; the first failure stops the check, so later
             // folders may not exist.

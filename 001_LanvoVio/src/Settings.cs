@@ -4,6 +4,7 @@ using System.Text;
 using System.Security.Cryptography;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SolmeRel")]
 
 namespace LanvoVio
 {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using LanvoVio;
@@ -81,18 +80,8 @@ namespace SolmeRel
 			m_app.m_Log.LogFileName = s.m_strLogFile;
 			if (!m_app.m_Log.CheckLogFile())
 				SetStatus("Не удалось открыть файл лога " + s.m_strLogFile);
-			try
-			{
-				Directory.CreateDirectory(s.m_strFilesFolder + "\\IN");
-				Directory.CreateDirectory(s.m_strFilesFolder + "\\OUT");
-				Directory.CreateDirectory(s.m_strFilesFolder + "\\Sent");
-				Directory.CreateDirectory(s.m_strFilesFolder + "\\Control");
-			}
-			catch (System.Exception e)
-			{
-				m_app.m_Log.Log(e.ToString());
+			if (!LanvoVio.LanvoVio.CheckFolders(s.m_strFilesFolder))
 				SetStatus("Не удалось создать рабочие каталоги");
-			}
 
 			EDIWebService ws = new EDIWebService();
 			m_app.m_WebServiceConnector = ws;
