@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Text;
 using NUnit.Framework;
 using LanvoVio;
 
@@ -92,6 +94,22 @@ namespace Tests
             SendOrder(c, "1");
             Assert.AreEqual(0, c.Files("OUT").Length);
             Assert.AreEqual("order1.xml", Path.GetFileName(c.Files("Sent")[0]));
+        }
+
+        [Test]
+        public void RequestsGoOutInUtf8()
+        {
+            string url = "http://127.0.0.1:" + Helpers.FreePort() + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            EDIWebService web = new EDIWebService();
+            web.Url = url;
+            web.BeginRelationships("user1", "pass1", 30, null, null);
+            HttpListenerContext context = listener.GetContext();
+            Assert.AreEqual("text/xml; charset=utf-8", context.Request.ContentType);
+            StringAssert.StartsWith("<?xml", new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+            listener.Close();
         }
 
         [Test]

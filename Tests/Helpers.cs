@@ -35,6 +35,15 @@ namespace Tests
                 throw new Exception("settings.dat not written");
         }
 
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 20)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -81,11 +90,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(data, "user2.xml"), "<relations>" + Helpers.Relation("21", Helpers.Gln1, "IN", "ORDERS") +
                 Helpers.Relation("22", Helpers.Gln1, "OUT", "ORDRSP") + "</relations>");
 
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-
+            int port = Helpers.FreePort();
             ProcessStartInfo psi = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EdiStub.exe") + "\" " + port + " \"" + data + "\"");
             psi.UseShellExecute = false;

@@ -15,9 +15,9 @@ namespace LanvoVio {
         /// </summary>
         public EDIWebService() {
             this.Url = "https://www.ecod.pl/webserv2/EDIservice.asmx";
-            // RequestEncoding must stay set: the base class uses it when it builds the writer that
-            // GetWriterForMessage wraps below.
-            this.RequestEncoding = System.Text.Encoding.Unicode;
+            // The base class builds the writer that GetWriterForMessage wraps below with this
+            // encoding and names it in the request's content type, so the request goes out in UTF-8.
+            this.RequestEncoding = new System.Text.UTF8Encoding(false);
         }
         /// <summary>
         /// Every SOAP request from this client goes through this override, for the blocking and the

@@ -52,7 +52,7 @@ namespace EdiStub
 
         static void Answer(HttpListenerContext context)
         {
-            // the client sends UTF-16 with a byte order mark; Load reads the encoding from it
+            // the client sends UTF-8; Load reads the encoding from the XML declaration
             XmlDocument request = new XmlDocument();
             request.Load(context.Request.InputStream);
             string action = context.Request.Headers["SOAPAction"].Trim('"');
