@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -111,6 +112,11 @@ namespace Tests
         public void ExitEndsTheWorker()
         {
             ReadSettings();
+            Thread first = (Thread)typeof(LanvoVio.LanvoVio).GetField("MainThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Conn);
+            m_Conn.Exit();
+            // an Init right after Exit starts its worker only once the first one has ended
+            m_Conn.Init("buh");
+            Assert.IsFalse(first.IsAlive);
             m_Conn.Exit();
             Assert.AreEqual("Не произведена инициализация", m_Conn.ReadSettings(m_Dir));
             Thread.Sleep(1500);

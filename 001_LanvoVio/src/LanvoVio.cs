@@ -77,6 +77,8 @@ namespace LanvoVio
         private Mutex mutSettings;
         // мьютекс регистрации коннектора
         private Mutex mutConnDir;
+        // мьютекс единственного экземпляра коннектора
+        private Mutex mutInstance;
         // Строка ключа RSA
         private string RSAstr = "RSA_KEY_XML_PLACEHOLDER";
         /// <summary>
@@ -88,6 +90,9 @@ namespace LanvoVio
         public void Init()
         {
             if (InitDone) return;
+            // A worker that Exit has stopped is waited for, so that only one worker runs.
+            if (MainThread != null && MainThread.IsAlive)
+                MainThread.Join();
 
             // иконка в области уведомлений 
             notifyIconWork = new NotifyIcon();
@@ -137,21 +142,19 @@ namespace LanvoVio
             retstrGetStatuses = "";
 
             // Проверка на запущенные экземпляры коннектора 
-            using (Mutex mut = new Mutex(false, "EcodConnector"))
+            // The one-millisecond wait only tests whether another instance holds the named
+            // mutex. The handle is kept in mutInstance, so the lock is kept for the life of the
+            // connector.
+            mutInstance = new Mutex(false, "EcodConnector");
+            if (mutInstance.WaitOne(1, true))
             {
-                // The one-millisecond wait only tests whether another instance holds the named
-                // mutex. The using block disposes the handle on exit, so the lock is not kept for
-                // the life of the connector.
-                if (mut.WaitOne(1, true))
-                {
-                    // запуск основного потока коннектора
-                    MainThread.Start();
-                }
-                else
-                {
-                    // Если  запущены уже  экземпляры коннектора выходим
-                    return;
-                }
+                // запуск основного потока коннектора
+                MainThread.Start();
+            }
+            else
+            {
+                // Если  запущены уже  экземпляры коннектора выходим
+                return;
             }
 
             // The icon is shown only after the worker has started; if this instance is a
@@ -660,6 +663,7 @@ namespace LanvoVio
                 mutResult.WaitOne();
                 retstrReadSettings = res;
                 mutResult.ReleaseMutex();
+                options.Dispose();
                 return true;
             }
 
@@ -672,8 +676,10 @@ namespace LanvoVio
                 new_Settings = options.new_Settings;
                 strNewSettings = options.strNewSettings;
                 mutSettings.ReleaseMutex();
+                options.Dispose();
                 return true;
             }
+            options.Dispose();
             return false;
         }
 
@@ -712,8 +718,7 @@ namespace LanvoVio
             if (InitDone)
                 mutSettings.ReleaseMutex();
             // Clearing InitDone makes later API calls fail fast with "Не произведена
-            // инициализация"; Init still cannot restart, because the worker thread has already
-            // been started once.
+            // инициализация"; a later Init waits for this worker to end before it starts a new one.
             InitDone = false;
         }
 
@@ -1144,10 +1149,13 @@ namespace LanvoVio
                     // check, the tray icon reset and the one-second sleep run after every task as
                     // well as when the queue is empty.
                     mutSettings.WaitOne();
-                    // Breaking here leaves the loop still holding mutSettings; the ReleaseMutex
-                    // after the loop pairs with it.
+                    // The lock is released before breaking, as the loop also ends without it when
+                    // the owner thread has died.
                     if (bExit)
+                    {
+                        mutSettings.ReleaseMutex();
                         break;
+                    }
                     if (new_Settings != null)
                     {
                         // Pending settings replace the live settings before the write is
@@ -1191,10 +1199,7 @@ namespace LanvoVio
                     ChangeIcon(global::LanvoVio.Properties.Resources.work, "SolmeRel v" + strVersion);
                     Thread.Sleep(1000);
                 }
-                // Reached also when the owner thread has died, which releases a mutex this thread
-                // does not hold and throws ApplicationException, unless exit came from the break
-                // above.
-                mutSettings.ReleaseMutex();
+                // Reached also when the owner thread has died; mutSettings is not held here.
                 notifyIconWork.Visible = false;
         }
 

@@ -61,6 +61,7 @@ namespace SolmeRel
 			{
 				options = new Form3(m_app.m_Log, m_app.m_strCurrentPath);
 				result = options.ShowDialog(m_app);
+				options.Dispose();
 			});
 			if (result != DialogResult.OK)
 				return false;
