@@ -94,6 +94,10 @@ namespace Tests
             SendOrder(c, "1");
             Assert.AreEqual(0, c.Files("OUT").Length);
             Assert.AreEqual("order1.xml", Path.GetFileName(c.Files("Sent")[0]));
+            // a document of the same name replaces the one in Sent
+            SendOrder(c, "1");
+            Assert.AreEqual(0, c.Files("OUT").Length);
+            Assert.AreEqual(1, c.Files("Sent").Length);
         }
 
         [Test]
@@ -177,13 +181,18 @@ namespace Tests
         }
 
         [Test]
-        public void UnmatchedDocumentStaysInOut()
+        public void UnmatchedOrRefusedDocumentStaysInOut()
         {
             Connector c = User1();
             c.ReadRelations();
             Helpers.WriteOutDocument(c.Dir, "other.xml", "INVOIC", Helpers.Gln2, "<Invoice/>");
             Assert.AreEqual(0, new Send(c.Log, c.Settings, c.Web, c.Rel).Process());
             Assert.AreEqual(1, c.Files("OUT").Length);
+            Assert.AreEqual(0, c.Files("Sent").Length);
+            // the service's code for a refused document comes back
+            Helpers.WriteOutDocument(c.Dir, "empty.xml", "orders", Helpers.Gln2, "");
+            Assert.AreEqual(3, new Send(c.Log, c.Settings, c.Web, c.Rel).Process());
+            Assert.AreEqual(2, c.Files("OUT").Length);
             Assert.AreEqual(0, c.Files("Sent").Length);
         }
 

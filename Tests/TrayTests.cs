@@ -152,12 +152,22 @@ namespace Tests
             Run(app =>
             {
                 WaitStatus(app, "Настройки загружены");
-                Helpers.WriteOutDocument(m_Files, "answer.xml", "ordrsp", Helpers.Gln1, "<Answer>5</Answer>");
+                // the service refuses the empty document, taken first, and the answer after it is
+                // still sent; a document without Content is skipped
+                string outFolder = Path.Combine(m_Files, "OUT");
+                Helpers.WriteOutDocument(m_Files, "a.xml", "ordrsp", Helpers.Gln1, "");
+                Helpers.WriteOutDocument(m_Files, "b.xml", "ordrsp", Helpers.Gln1, "");
+                string answer = Path.GetFileName(Directory.GetFiles(outFolder)[1]);
+                Helpers.WriteOutDocument(m_Files, answer, "ordrsp", Helpers.Gln1, "<Answer>5</Answer>");
+                Helpers.WriteOutDocument(m_Files, "nocontent.xml", "ordrsp", Helpers.Gln1, "");
+                string noContent = Path.Combine(outFolder, "nocontent.xml");
+                File.WriteAllText(noContent, File.ReadAllText(noContent).Replace("<Content></Content>", ""));
                 Call(app, "menuTransfer_Click");
                 WaitStatus(app, "Обмен данными завершен");
                 Assert.AreEqual(0, app.CurrentErrorState);
                 Assert.AreEqual("Обмен данными завершен", app.label1.Text);
-                Assert.IsTrue(File.Exists(Path.Combine(m_Files, "Sent", "answer.xml")));
+                Assert.IsTrue(File.Exists(Path.Combine(m_Files, "Sent", answer)));
+                Assert.AreEqual(2, Directory.GetFiles(outFolder).Length);
                 string[] received = Directory.GetFiles(Path.Combine(m_Files, "IN"));
                 Assert.AreEqual(1, received.Length);
                 StringAssert.Contains("<Content><Order>5</Order>", File.ReadAllText(received[0]));
@@ -208,6 +218,21 @@ namespace Tests
                 WaitStatus(app, "Ошибка обмена данными");
                 Assert.AreEqual(1, app.CurrentErrorState);
                 Assert.AreEqual("Ошибка обмена данными: 1", app.label1.Text);
+                Assert.IsTrue(File.Exists(Path.Combine(m_Files, "OUT", "answer.xml")));
+            });
+        }
+
+        [Test]
+        public void UnmovableDocumentStopsTheExchange()
+        {
+            Run(app =>
+            {
+                WaitStatus(app, "Настройки загружены");
+                Directory.Delete(Path.Combine(m_Files, "Sent"));
+                Helpers.WriteOutDocument(m_Files, "answer.xml", "ordrsp", Helpers.Gln1, "<Answer/>");
+                Call(app, "menuTransfer_Click");
+                WaitStatus(app, "Ошибка обмена данными");
+                Assert.AreEqual(-1, app.CurrentErrorState);
                 Assert.IsTrue(File.Exists(Path.Combine(m_Files, "OUT", "answer.xml")));
             });
         }

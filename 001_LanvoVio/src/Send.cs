@@ -140,7 +140,7 @@ namespace LanvoVio
 					if (l_res != 0)
 					{
 						m_Log.Log("Ошибка " + l_sub_res + " при отсылке файла " + l_Files[i]);
-						return 0;
+						return l_res;
 					}
 
 					// Keeps the leading backslash, so the file name can be joined directly onto
@@ -154,14 +154,18 @@ namespace LanvoVio
 					}
 					catch (Exception exc)
 					{
-						// If the target already exists, the old copy in Sent is replaced. Other
-						// exceptions are swallowed, and the file then stays in OUT and is sent
-						// again on the next run.
-						if (exc is IOException)
+						// If the target already exists, the old copy in Sent is replaced. Any other
+						// failure is logged and ends the run; the file then stays in OUT.
+						if (exc is IOException && File.Exists(m_settings.m_strFilesFolder + "\\Sent" + l_Res1))
 						{
 							File.Delete(m_settings.m_strFilesFolder + "\\Sent" + l_Res1);
 							File.Move(l_Files[i], m_settings.m_strFilesFolder + "\\Sent" + l_Res1);
 							m_Log.Log("Файл " + l_Files[i] + " был переpзаписан в директории Sent.");
+						}
+						else
+						{
+							m_Log.Log(exc.ToString());
+							return -1;
 						}
 					}
 

@@ -20,7 +20,8 @@ namespace SolmeRel
 
 		/// <summary>
 		/// Sends every XML file in path that matches an outgoing link. Returns -5 if the folder
-		/// cannot be listed, -2 on a service exception, otherwise 0.
+		/// cannot be listed, -2 on a service exception, -1 if a sent file cannot be moved to Sent,
+		/// otherwise 0.
 		/// </summary>
 		public int Process(string path)
 		{
@@ -31,7 +32,7 @@ namespace SolmeRel
 
 			XmlNodeList nodeList;
 			XmlElement rootElement, hk;
-			string strDocumentType, strPartnerIln, strDocumentVersion;
+			string strDocumentType, strPartnerIln, strDocumentVersion, strContent;
 
 			string result;
 
@@ -79,6 +80,7 @@ namespace SolmeRel
 					strPartnerIln=nodeList[0].InnerText;
 					nodeList=hk.GetElementsByTagName("document-version");
 					strDocumentVersion=nodeList[0].InnerText;
+					strContent=rootElement["Content"].InnerXml;
 				}
 				catch
 				{
@@ -119,7 +121,6 @@ namespace SolmeRel
 					return(0);
 				}
 
-				string strContent=rootElement["Content"].InnerXml;
 				string strECODUser = m_app.m_settings.m_strECODUser;
 				string strECODPasswd = m_app.m_settings.m_strECODPasswd;
 				string strEDI_TESTINPUT = m_app.m_Relationships.RS[j].document_test;
@@ -155,13 +156,18 @@ namespace SolmeRel
 					catch(System.Exception e) 
 					{	
 						// Most likely a file of the same name is already in Sent; it is deleted
-						// and the move tried again. Other exceptions are ignored and the file
-						// stays in place.
-						if(e is IOException)
+						// and the move tried again. Any other failure is logged and ends the pass;
+						// the file stays in place.
+						if(e is IOException && File.Exists(m_app.m_settings.m_strFilesFolder+"\\Sent"+rename))
 						{
 							File.Delete(m_app.m_settings.m_strFilesFolder+"\\Sent"+rename);
 							File.Move(files[i],m_app.m_settings.m_strFilesFolder+"\\Sent"+rename);
 							m_app.m_Log.Log("Файл "+files[i]+ " был переpзаписан в директории Sent.");
+						}
+						else
+						{
+							m_app.m_Log.Log(e.ToString());
+							return(-1);
 						}
 					}
 					m_app.m_Log.Log("Файл "+files[i]+ " отправлен. Submission_id "+strDocId);
@@ -169,7 +175,7 @@ namespace SolmeRel
 				else
 				{
 					m_app.m_Log.Log("Ошибка "+result+" при отсылке файла "+files[i]);
-					return(0);
+					continue;
 				}
 			}
 			return(0);

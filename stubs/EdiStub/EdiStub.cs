@@ -74,6 +74,9 @@ namespace EdiStub
                 else
                     res = "2";
             }
+            // a document with no content is refused
+            else if (op == "Send" && arg["DocumentContent"] == "")
+                res = "3";
             else if (op == "Send")
             {
                 Document doc = new Document();
