@@ -77,13 +77,15 @@ namespace LanvoVio
             try
             {
                 //Файл в кодировке UTF-8
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(FileName);
-                // StreamWriter defaults to UTF-8 without a BOM, which matches the declared
-                // encoding. The server content is written verbatim after this header.
-                sw.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
-                sw.Write(Var);
-                sw.Flush();
-                sw.Close();
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(FileName))
+                {
+                    // StreamWriter defaults to UTF-8 without a BOM, which matches the declared
+                    // encoding. The server content is written verbatim after this header.
+                    sw.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
+                    sw.Write(Var);
+                    sw.Flush();
+                    sw.Close();
+                }
                 m_Log.Log("Записан файл статусов " + FileName);
             }
             catch

@@ -103,10 +103,12 @@ namespace LanvoVio
             {
                 // The received text is written unvalidated; ParseRelations reports any parse
                 // failure later.
-                StreamWriter l_SW = new StreamWriter(l_FileName);
-                l_SW.Write(l_cnt);
-                l_SW.Flush();
-                l_SW.Close();
+                using (StreamWriter l_SW = new StreamWriter(l_FileName))
+                {
+                    l_SW.Write(l_cnt);
+                    l_SW.Flush();
+                    l_SW.Close();
+                }
             }
             catch
             {

@@ -67,14 +67,15 @@ namespace SolmeRel
 			try
 			{
 				
-				oStream = new StreamWriter(filename);
-				
-				// The service text is written after an XML declaration, and an existing file for
-				// the same link is overwritten.
-				oStream.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
-				oStream.Write(strCounter);
-				oStream.Flush();
-				oStream.Close();
+				using(oStream = new StreamWriter(filename))
+				{
+					// The service text is written after an XML declaration, and an existing file for
+					// the same link is overwritten.
+					oStream.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
+					oStream.Write(strCounter);
+					oStream.Flush();
+					oStream.Close();
+				}
 				m_app.m_Log.Log("Записан файл статусов "+filename);
 			}
 			catch

@@ -106,7 +106,7 @@ namespace SolmeRel
 			this.MaximizeBox=false;
 		}
 
-		[MTAThread]
+		[STAThread]
 		private static void Main()
 		{
 			// The named mutex is held for the whole message loop, so a second copy fails WaitOne

@@ -96,12 +96,13 @@ namespace SolmeRel
 	  				StreamWriter SW;
 	  				try
 	  				{
-	    				// The StreamWriter overwrites rel.xml. If Write throws, Close is skipped
-	    				// and the writer stays open until it is collected.
-	    				SW=new StreamWriter(filename);
-	    				SW.Write(strCnt);
-	    				SW.Flush();
-	    				SW.Close();
+	    				// The StreamWriter overwrites rel.xml; it is closed also when Write throws.
+	    				using(SW=new StreamWriter(filename))
+	    				{
+	    					SW.Write(strCnt);
+	    					SW.Flush();
+	    					SW.Close();
+	    				}
 	  				}
 	  				catch
 	  				{
