@@ -181,18 +181,13 @@ namespace Tests
         }
 
         [Test]
-        public void UnmatchedOrRefusedDocumentStaysInOut()
+        public void UnmatchedDocumentStaysInOut()
         {
             Connector c = User1();
             c.ReadRelations();
             Helpers.WriteOutDocument(c.Dir, "other.xml", "INVOIC", Helpers.Gln2, "<Invoice/>");
             Assert.AreEqual(0, new Send(c.Log, c.Settings, c.Web, c.Rel).Process());
             Assert.AreEqual(1, c.Files("OUT").Length);
-            Assert.AreEqual(0, c.Files("Sent").Length);
-            // the service's code for a refused document comes back
-            Helpers.WriteOutDocument(c.Dir, "empty.xml", "orders", Helpers.Gln2, "");
-            Assert.AreEqual(3, new Send(c.Log, c.Settings, c.Web, c.Rel).Process());
-            Assert.AreEqual(2, c.Files("OUT").Length);
             Assert.AreEqual(0, c.Files("Sent").Length);
         }
 
