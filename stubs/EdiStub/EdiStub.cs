@@ -1,4 +1,4 @@
-// Stand-in for the outside EDI web service that EDIWebService (001_LanvoVio/src/Reference.cs)
+// Stand-in for the outside EDI web service that EDIWebService (LanvoVio/src/Reference.cs)
 // calls over SOAP 1.1. It is not the real service: it answers the seven operations that the
 // connector and the tray program call, on 127.0.0.1, keeping the documents in memory.
 //   mono EdiStub.exe PORT DATA_FOLDER
