@@ -173,7 +173,7 @@ namespace Tests
             Assert.AreEqual("http://h/", s.m_strServerURI);
             Assert.AreEqual("login", s.m_strECODUser);
             Assert.AreEqual("pw", s.m_strECODPasswd);
-            Assert.AreEqual(30, s.m_strECODTimeout);
+            Assert.AreEqual(30, s.m_iECODTimeout);
             Assert.AreEqual("/files", s.m_strFilesFolder);
             Assert.AreEqual(Path.Combine("/files", "connector.log"), s.m_strLogFile);
             Assert.IsTrue(s.m_bProxyUse);

@@ -136,7 +136,7 @@ namespace Tests
                 Call(app, "menuOptions_Click");
                 Dialog((form, boxes, ok, cancel) => { boxes[16].Text = "45"; ok.PerformClick(); });
                 WaitStatus(app, "Настройки загружены");
-                Assert.AreEqual(45, app.m_settings.m_strECODTimeout);
+                Assert.AreEqual(45, app.m_settings.m_iECODTimeout);
                 m_Lines[16] = "45";
                 Assert.AreEqual(String.Join("\r\n", m_Lines), Settings.Decrypt(m_AppDir));
             });
@@ -183,9 +183,9 @@ namespace Tests
         {
             Run(app =>
             {
-                Call(app, "notifyIcon1_Click");
+                Call(app, "notifyIconWork_DoubleClick");
                 Assert.IsFalse(app.Visible);
-                Call(app, "notifyIcon1_Click");
+                Call(app, "notifyIconWork_DoubleClick");
                 Assert.IsTrue(app.Visible);
             });
         }

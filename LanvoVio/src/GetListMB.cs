@@ -45,7 +45,7 @@ namespace LanvoVio
             try
             {
                 l_RetRes = m_WebServiceConnector.ListMB(m_settings.m_strECODUser, m_settings.m_strECODPasswd,
-                    partner_iln, document_type, document_version, document_standard, document_test, "", m_settings.m_strECODTimeout);
+                    partner_iln, document_type, document_version, document_standard, document_test, "", m_settings.m_iECODTimeout);
             }
             catch (Exception exc)
             {

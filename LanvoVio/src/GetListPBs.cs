@@ -41,16 +41,16 @@ namespace LanvoVio
             // Outgoing relations use ListPBEx sorted by "submission-date"; incoming ones use
             // ListPB. DateFrom and DateTo limit the period; the empty item filters stay unset.
             RetRes Ret;
-            string Var, res;
+            string Content, res;
             int EC;
             string FileName;
 
             try
             {
                 if (dir == "OUT")
-                    Ret = m_WebServiceConnector.ListPBEx(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", "submission-date", m_settings.m_strECODTimeout);
+                    Ret = m_WebServiceConnector.ListPBEx(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", "submission-date", m_settings.m_iECODTimeout);
                 else
-                    Ret = m_WebServiceConnector.ListPB(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", m_settings.m_strECODTimeout);
+                    Ret = m_WebServiceConnector.ListPB(m_settings.m_strECODUser, m_settings.m_strECODPasswd, partner_iln, document_type, document_version, document_standard, document_test, DateFrom, DateTo, "", "", m_settings.m_iECODTimeout);
 
             }
             catch (Exception ex1)
@@ -60,7 +60,7 @@ namespace LanvoVio
                 return -2;
             }
             res = Ret.Res;
-            Var = Ret.Cnt;
+            Content = Ret.Cnt;
             // Convert.ToInt16 throws on a non-numeric Res, and this call sits outside the try
             // block, so such a response escapes to the caller.
             EC = Convert.ToInt16(res);
@@ -82,7 +82,7 @@ namespace LanvoVio
                     // StreamWriter defaults to UTF-8 without a BOM, which matches the declared
                     // encoding. The server content is written verbatim after this header.
                     sw.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
-                    sw.Write(Var);
+                    sw.Write(Content);
                     sw.Flush();
                     sw.Close();
                 }

@@ -1353,9 +1353,9 @@ namespace LanvoVio
             Receive RecvFile;
             int res;
 
-            string reti = StartCheck(true);
-            if (reti != "OK")
-                return reti;
+            string ret = StartCheck(true);
+            if (ret != "OK")
+                return ret;
 
             mutSettings.WaitOne();
             RecvFile = new Receive(m_Log, m_Settings, m_WebServiceConnector,m_Relationships);

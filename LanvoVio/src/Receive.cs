@@ -184,7 +184,7 @@ namespace LanvoVio
                     try
                     {
                         // "N" is passed as a fixed argument to the service, for every document.
-                        l_RetRes = m_WebServiceConnector.Receive(m_settings.m_strECODUser, m_settings.m_strECODPasswd, l_partner_iln, l_document_type, l_tracking_id, l_document_standard, "N", m_settings.m_strECODTimeout);
+                        l_RetRes = m_WebServiceConnector.Receive(m_settings.m_strECODUser, m_settings.m_strECODPasswd, l_partner_iln, l_document_type, l_tracking_id, l_document_standard, "N", m_settings.m_iECODTimeout);
                     }
                     catch (Exception exc)
                     {

@@ -71,7 +71,7 @@ namespace LanvoVio
 
             try
             {
-                RetRes l_RetRes = m_WebServiceConnector.Relationships(m_settings.m_strECODUser, m_settings.m_strECODPasswd, m_settings.m_strECODTimeout);
+                RetRes l_RetRes = m_WebServiceConnector.Relationships(m_settings.m_strECODUser, m_settings.m_strECODPasswd, m_settings.m_iECODTimeout);
                 l_res = l_RetRes.Res;
                 l_cnt = l_RetRes.Cnt;
                 if (Convert.ToInt16(l_res) > 0)

@@ -123,7 +123,7 @@ namespace LanvoVio
 					{
 						// If Content is missing, l_Root["Content"] is null and this throws inside
 						// the try, so it is reported as a send error.
-						l_RetRes = m_WebServiceConnector.Send(m_settings.m_strECODUser, m_settings.m_strECODPasswd, l_recipientIln, l_DocType, l_docVersion, l_docStandard, l_Test, "", l_Root["Content"].InnerXml, m_settings.m_strECODTimeout);
+						l_RetRes = m_WebServiceConnector.Send(m_settings.m_strECODUser, m_settings.m_strECODPasswd, l_recipientIln, l_DocType, l_docVersion, l_docStandard, l_Test, "", l_Root["Content"].InnerXml, m_settings.m_iECODTimeout);
 					}
 					catch(Exception exc)
 					{
@@ -145,21 +145,21 @@ namespace LanvoVio
 
 					// Keeps the leading backslash, so the file name can be joined directly onto
 					// "\\Sent".
-					string l_Res1 = l_Files[i].Substring(l_Files[i].LastIndexOf('\\'));
+					string l_FileName = l_Files[i].Substring(l_Files[i].LastIndexOf('\\'));
 
 					try
 					{
-						File.Move(l_Files[i], m_settings.m_strFilesFolder + "\\Sent" + l_Res1);
+						File.Move(l_Files[i], m_settings.m_strFilesFolder + "\\Sent" + l_FileName);
 						m_Log.Log("Файл " + l_Files[i] + " был перемещён в директорию Sent.");
 					}
 					catch (Exception exc)
 					{
 						// If the target already exists, the old copy in Sent is replaced. Any other
 						// failure is logged and ends the run; the file then stays in OUT.
-						if (exc is IOException && File.Exists(m_settings.m_strFilesFolder + "\\Sent" + l_Res1))
+						if (exc is IOException && File.Exists(m_settings.m_strFilesFolder + "\\Sent" + l_FileName))
 						{
-							File.Delete(m_settings.m_strFilesFolder + "\\Sent" + l_Res1);
-							File.Move(l_Files[i], m_settings.m_strFilesFolder + "\\Sent" + l_Res1);
+							File.Delete(m_settings.m_strFilesFolder + "\\Sent" + l_FileName);
+							File.Move(l_Files[i], m_settings.m_strFilesFolder + "\\Sent" + l_FileName);
 							m_Log.Log("Файл " + l_Files[i] + " был переpзаписан в директории Sent.");
 						}
 						else

@@ -20,7 +20,7 @@ namespace LanvoVio
         public string m_strServerURI;
         public string m_strECODUser;
         public string m_strECODPasswd;
-        public int m_strECODTimeout;
+        public int m_iECODTimeout;
         public string m_strUserGLN;
         public string m_strFilesFolder;
         public string m_strLogFile;
@@ -119,7 +119,7 @@ namespace LanvoVio
             m_strUserGLN = lines[2];
             m_strECODUser = lines[14];
             m_strECODPasswd = lines[15];
-            m_strECODTimeout = timeout;
+            m_iECODTimeout = timeout;
             m_strFilesFolder = lines[17];
             m_strLogFile = lines[18];
             m_bProxyUse = lines[19] == "1";

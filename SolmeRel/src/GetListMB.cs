@@ -27,7 +27,7 @@ namespace SolmeRel
 				// A service exception is logged and turned into -2, which callers treat as a stop.
 				pRes=m_app.m_WebServiceConnector.ListMB(m_app.m_settings.m_strECODUser,m_app.m_settings.m_strECODPasswd,
 					partner_iln,document_type,document_version,
-					document_standard,document_test,"",m_app.m_settings.m_strECODTimeout);
+					document_standard,document_test,"",m_app.m_settings.m_iECODTimeout);
 			}
 			catch(System.Exception e)
 			{

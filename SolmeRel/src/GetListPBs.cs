@@ -20,7 +20,7 @@ namespace SolmeRel
 		public int Process(string relation_id,string partner_iln,string partner_name,string document_type,string document_version,string document_standard, string document_test,string description,string test,string form,string dir)
 		{
 			RetRes pRes;
-			String strResult,strCounter;
+			String strResult,strContent;
 
 			int nResult;
 			string filename;
@@ -33,13 +33,13 @@ namespace SolmeRel
 				{
 					pRes=m_app.m_WebServiceConnector.ListPBEx(m_app.m_settings.m_strECODUser,m_app.m_settings.m_strECODPasswd,partner_iln,document_type,document_version
 						,document_standard,document_test,"","",
-						"","","submission-date",m_app.m_settings.m_strECODTimeout);
+						"","","submission-date",m_app.m_settings.m_iECODTimeout);
 				}
 				else
 				{
 					pRes=m_app.m_WebServiceConnector.ListPB(m_app.m_settings.m_strECODUser,m_app.m_settings.m_strECODPasswd,partner_iln,document_type,document_version
 						,document_standard,document_test,"","",
-						"","",m_app.m_settings.m_strECODTimeout);
+						"","",m_app.m_settings.m_iECODTimeout);
 				}
 			}
 			catch(System.Exception e)
@@ -51,7 +51,7 @@ namespace SolmeRel
 			}
 
 			strResult=pRes.Res;
-			strCounter=pRes.Cnt;
+			strContent=pRes.Cnt;
 
 			// Res is expected to be a number in the Int16 range; other text throws here, outside
 			// the try.
@@ -72,7 +72,7 @@ namespace SolmeRel
 					// The service text is written after an XML declaration, and an existing file for
 					// the same link is overwritten.
 					oStream.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>");
-					oStream.Write(strCounter);
+					oStream.Write(strContent);
 					oStream.Flush();
 					oStream.Close();
 				}

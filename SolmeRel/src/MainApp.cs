@@ -184,7 +184,7 @@ namespace SolmeRel
 			this.notifyIconWork.Visible = true;
 
 			this.notifyIconWork.ContextMenuStrip = contextMenu;
-			this.notifyIconWork.DoubleClick+=new EventHandler(notifyIcon1_Click);
+			this.notifyIconWork.DoubleClick+=new EventHandler(notifyIconWork_DoubleClick);
 
 
 			//Объекты работы программы 
@@ -231,7 +231,7 @@ namespace SolmeRel
 		/// <summary>
 		/// A double click toggles the window between shown and hidden.
 		/// </summary>
-		private void notifyIcon1_Click(System.Object Sender, EventArgs e)
+		private void notifyIconWork_DoubleClick(System.Object Sender, EventArgs e)
 		{
 			if(isActive)
 			{

@@ -88,7 +88,7 @@ namespace SolmeRel
 					try
 					{
 						pRes = m_app.m_WebServiceConnector.Receive(m_app.m_settings.m_strECODUser, m_app.m_settings.m_strECODPasswd,
-							strPartnerIln, strDocumentType, strTrackingId, strDocumentStandard, "N", m_app.m_settings.m_strECODTimeout);
+							strPartnerIln, strDocumentType, strTrackingId, strDocumentStandard, "N", m_app.m_settings.m_iECODTimeout);
 					}
 					catch (System.Exception e)
 					{

@@ -58,7 +58,7 @@ namespace SolmeRel
        				ret = m_app.m_WebServiceConnector.Relationships(
         				m_app.m_settings.m_strECODUser,
         				m_app.m_settings.m_strECODPasswd,
-        				m_app.m_settings.m_strECODTimeout);
+        				m_app.m_settings.m_iECODTimeout);
 
         				strCnt = ret.Cnt;
         				strRes = ret.Res;
@@ -128,7 +128,7 @@ namespace SolmeRel
       			int i;
       			string strRelId;
       			string strPartnerIln;
-      			string strDirectory;
+      			string strDirection;
       			string strPartnerName;
       			string strDocumentType;
       			string strDocumentVersion;
@@ -215,7 +215,7 @@ namespace SolmeRel
           					m_app.m_Log.Log("Ошибка обработки связи для "+ strPartnerName + ", индекс " + i);
           					continue;
         				}
-        				strDirectory = xmlViewList[0].InnerText;
+        				strDirection = xmlViewList[0].InnerText;
 
         				xmlViewList = xmlElem.GetElementsByTagName("document-type");
         				if (xmlViewList.Count == 0)
@@ -280,7 +280,7 @@ namespace SolmeRel
         				{
         					RS[k].relation_id = strRelId;
         					RS[k].partner_iln = strPartnerIln;
-        					RS[k].direction = strDirectory;
+        					RS[k].direction = strDirection;
         					RS[k].partner_name = strPartnerName;
         					RS[k].document_type = strDocumentType;
         					RS[k].document_version = strDocumentVersion;

@@ -124,7 +124,7 @@ namespace SolmeRel
 				string strECODUser = m_app.m_settings.m_strECODUser;
 				string strECODPasswd = m_app.m_settings.m_strECODPasswd;
 				string strEDI_TESTINPUT = m_app.m_Relationships.RS[j].document_test;
-				int iECODTimeout = m_app.m_settings.m_strECODTimeout;
+				int iECODTimeout = m_app.m_settings.m_iECODTimeout;
                 try
                 {
                     pRes = m_app.m_WebServiceConnector.Send(strECODUser, strECODPasswd, strPartnerIln, strDocumentType, strDocumentVersion, "XML", strEDI_TESTINPUT, "", strContent, iECODTimeout);
