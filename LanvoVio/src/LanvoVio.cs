@@ -1024,7 +1024,6 @@ namespace LanvoVio
             // Negative codes are local failures, 0 is success, and positive codes come from the
             // server's Res field. For example, 1 is an authorisation error, and 2 to 4 are server
             // errors.
-            int i = EC;
             switch (EC)
             {
                 case -7: 
@@ -1419,7 +1418,6 @@ namespace LanvoVio
                     if (res != 0)
                     {
                         m_Log.Log("Ошибка при получении файла состояний: " + GetError(res));
-                        ret = GetError(res);
                         break;
                     }
                 }

@@ -31,8 +31,6 @@ namespace LanvoVio
 			string[] l_Files;
 			XmlDocument l_RootDoc = new XmlDocument();
 			l_RootDoc.XmlResolver = null;
-			XmlDocument l_TempDoc = new XmlDocument();
-			XmlDocument l_TempDoc2 = new XmlDocument();
 			XmlNodeList l_TempNodeList;
 			XmlElement l_Root;
 			XmlElement l_Temp;

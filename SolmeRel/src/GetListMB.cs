@@ -18,7 +18,7 @@ namespace SolmeRel
 		public int Process(string relation_id,string partner_iln,string partner_name,string document_type,string document_version,string document_standard, string document_test,string description,string test,string form)
 		{
 			RetRes pRes;
-			String strResult,strCounter;
+			String strResult;
 
 			int nResult;
 			//запрос списка запросов
@@ -38,7 +38,6 @@ namespace SolmeRel
 			}
 
 			strResult=pRes.Res;
-			strCounter=pRes.Cnt;
 
 			nResult=Convert.ToInt16(strResult);
 

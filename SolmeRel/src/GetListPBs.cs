@@ -63,11 +63,9 @@ namespace SolmeRel
 			else
 				filename=m_app.m_settings.m_strFilesFolder+"\\Control\\PB_"+relation_id+".xml";
 			//запись списка последних статусов в контрольный файл
-			StreamWriter oStream=null;
 			try
 			{
-				
-				using(oStream = new StreamWriter(filename))
+				using(StreamWriter oStream = new StreamWriter(filename))
 				{
 					// The service text is written after an XML declaration, and an existing file for
 					// the same link is overwritten.

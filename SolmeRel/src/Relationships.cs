@@ -93,11 +93,10 @@ namespace SolmeRel
 	  					}
 	  				}
 
-	  				StreamWriter SW;
 	  				try
 	  				{
 	    				// The StreamWriter overwrites rel.xml; it is closed also when Write throws.
-	    				using(SW=new StreamWriter(filename))
+	    				using(StreamWriter SW=new StreamWriter(filename))
 	    				{
 	    					SW.Write(strCnt);
 	    					SW.Flush();

@@ -73,7 +73,7 @@ namespace SolmeRel
 				//получение необходимых параметров сообщения
 				try
 				{
-					hk=(XmlElement)rootElement["Housekeeping"];
+					hk=rootElement["Housekeeping"];
 					nodeList=hk.GetElementsByTagName("document-type");
 					strDocumentType=nodeList[0].InnerText;
 					nodeList=hk.GetElementsByTagName("partner-iln");
@@ -121,13 +121,10 @@ namespace SolmeRel
 					return(0);
 				}
 
-				string strECODUser = m_app.m_settings.m_strECODUser;
-				string strECODPasswd = m_app.m_settings.m_strECODPasswd;
-				string strEDI_TESTINPUT = m_app.m_Relationships.RS[j].document_test;
-				int iECODTimeout = m_app.m_settings.m_iECODTimeout;
                 try
                 {
-                    pRes = m_app.m_WebServiceConnector.Send(strECODUser, strECODPasswd, strPartnerIln, strDocumentType, strDocumentVersion, "XML", strEDI_TESTINPUT, "", strContent, iECODTimeout);
+                    pRes = m_app.m_WebServiceConnector.Send(m_app.m_settings.m_strECODUser, m_app.m_settings.m_strECODPasswd, strPartnerIln, strDocumentType,
+                        strDocumentVersion, "XML", m_app.m_Relationships.RS[j].document_test, "", strContent, m_app.m_settings.m_iECODTimeout);
                 }
                 catch(System.Exception e)
                 {
