@@ -8,7 +8,7 @@ using LanvoVio;
 
 namespace Tests
 {
-    /// <summary>The connector's API as the accounting program calls it (jobs L1-L3, L10-L14).</summary>
+    /// <summary>The connector's API as the accounting program calls it.</summary>
     [TestFixture]
     public class ConnectorTests
     {
@@ -66,7 +66,7 @@ namespace Tests
                 Assert.IsTrue(Directory.Exists(Path.Combine(m_Dir, folder)), folder);
             Assert.IsTrue(File.Exists(Path.Combine(m_Dir, "connector.log")));
 
-            // every job behind the licence is held back
+            // every call behind the licence is held back
             Assert.AreEqual("Не загружена конфигурация", m_Conn.ReadRelations());
             Assert.AreEqual("Не загружена конфигурация", m_Conn.SendFiles());
             Assert.AreEqual("Не загружена конфигурация", m_Conn.ReceiveFiles("2024-01-01", ""));
@@ -153,7 +153,7 @@ namespace Tests
         }
     }
 
-    /// <summary>The rules of Settings that the jobs rest on.</summary>
+    /// <summary>The rules of Settings.</summary>
     [TestFixture]
     public class SettingsTests
     {

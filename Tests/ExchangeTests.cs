@@ -8,7 +8,7 @@ using LanvoVio;
 namespace Tests
 {
     /// <summary>
-    /// The jobs that the licence holds back (L4-L7), begun behind it: the classes that LanvoVio.cs
+    /// The work that the licence holds back, begun behind it: the classes that LanvoVio.cs
     /// hands the work to, joined as it joins them, against the web service stand-in.
     /// </summary>
     [TestFixture]

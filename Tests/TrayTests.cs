@@ -10,7 +10,7 @@ using SolmeRel;
 namespace Tests
 {
     /// <summary>
-    /// The tray program (jobs S1-S5) as Main starts it. Main runs on the test thread, which owns
+    /// The tray program as Main starts it. Main runs on the test thread, which owns
     /// the single-instance mutex; a driver thread uses the window and the menu as a person would.
     /// </summary>
     [TestFixture]
