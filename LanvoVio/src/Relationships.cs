@@ -26,7 +26,7 @@ namespace LanvoVio
         public Relationships()
         {
             // to init array
-            for (int i = 0; i < 150; i++)
+            for (int i = 0; i < RS.Length; i++)
             {
                 RS[i].relation_id = "";
                 RS[i].partner_iln = "";

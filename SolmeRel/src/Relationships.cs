@@ -24,7 +24,7 @@ namespace SolmeRel
       			m_app = app;
       			// Every slot starts with empty strings rather than null, so readers of RS need no
       			// null checks.
-      			for (int i = 0; i < 150; i++ )
+      			for (int i = 0; i < RS.Length; i++ )
       			{
         				RS[i].relation_id    = "";
         				RS[i].partner_iln    = "";
@@ -168,7 +168,7 @@ namespace SolmeRel
         				// The table holds 150 entries, so reading stops once 150 accepted
         				// relations are stored. The rest of the list is ignored and only a log
         				// line records it.
-        				if (k >= 150)
+        				if (k >= RS.Length)
         				{
         					m_app.m_Log.Log("Достигнуто максимальное поддерживаемое количество связей: " + k);
           					break;
