@@ -281,7 +281,6 @@ namespace SolmeRel
 			ReportText(text);
 		}
 
-		//1
 		private delegate void HideMainFormDelegate();
 		public void HideMainFormAct()
 		{
@@ -301,7 +300,6 @@ namespace SolmeRel
 			HideMainFormAct();
 		}
 
-		//2
 		private delegate void ExitApplicationDelegate();	
 		public void ExitApplicationAct()
 		{
@@ -324,7 +322,6 @@ namespace SolmeRel
 			ExitApplicationAct();
 		}
 
-		//3
 		private delegate void ChangeIconDelegate(MyShowIcon.ShowIconEnum type,string Text);
 		public void ChangeIconAct(MyShowIcon.ShowIconEnum type,string Text)
 		{
